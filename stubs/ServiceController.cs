@@ -1,0 +1,65 @@
+// Plain stand-in for the Windows service control manager, which these machines lack: Mono's
+// System.ServiceProcess.ServiceController throws NotImplementedException off Windows. Compiled
+// into both services when not building on Windows. Its table of installed services is the folder
+// named by SERVICES_DIR: one file per service, named as the service and holding its status
+// (Running, Stopped, ...). It starts and stops no process: the table is the whole of it.
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace System.ServiceProcess
+{
+    internal class ServiceController : IDisposable
+    {
+        private const string COMMANDS_SUFFIX = ".commands";
+
+        private ServiceControllerStatus? mStatus;
+
+        private ServiceController(string serviceName)
+        {
+            ServiceName = serviceName;
+        }
+
+        public string ServiceName { get; }
+
+        public string DisplayName => ServiceName;
+
+        // Read once and kept, as the real one does, until Refresh.
+        public ServiceControllerStatus Status => (mStatus ?? (mStatus = ReadStatus())).Value;
+
+        private string EntryPath => Path.Combine(Environment.GetEnvironmentVariable("SERVICES_DIR"), ServiceName);
+
+        public static ServiceController[] GetServices()
+        {
+            return Directory.GetFiles(Environment.GetEnvironmentVariable("SERVICES_DIR"))
+                .Where(path => !path.EndsWith(COMMANDS_SUFFIX))
+                .Select(path => new ServiceController(Path.GetFileName(path)))
+                .ToArray();
+        }
+
+        public void Start() => File.WriteAllText(EntryPath, ServiceControllerStatus.Running.ToString());
+
+        public void Stop() => File.WriteAllText(EntryPath, ServiceControllerStatus.Stopped.ToString());
+
+        public void Refresh() => mStatus = ReadStatus();
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        {
+            for (Refresh(); Status != desiredStatus; Refresh())
+            {
+                Thread.Sleep(250);
+            }
+        }
+
+        public void ExecuteCommand(int command) => File.AppendAllText(EntryPath + COMMANDS_SUFFIX, command + Environment.NewLine);
+
+        public void Dispose()
+        {
+        }
+
+        private ServiceControllerStatus ReadStatus()
+        {
+            return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(EntryPath).Trim());
+        }
+    }
+}
