@@ -38,7 +38,7 @@ namespace Tests
             {
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             }
-            foreach (string file in Directory.GetFiles(InstallDir, "*.txt").Concat(Directory.GetFiles(InstallDir, "*.zip")).Concat(Directory.GetFiles(InstallDir, "BACKUP_*")))
+            foreach (string file in Directory.GetFiles(InstallDir, "*.txt").Concat(Directory.GetFiles(InstallDir, "*.zip")).Concat(Directory.GetFiles(InstallDir, "BACKUP_*")).Concat(Directory.GetFiles(InstallDir, "pxalohaui.exe")))
             {
                 File.Delete(file);
             }

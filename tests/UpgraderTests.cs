@@ -173,9 +173,9 @@ namespace Tests
         }
 
         [Fact]
-        public void UnsentReportIsPostedAtTheNextTickBeforeThePoll()
+        public async Task UnsentReportIsPostedAtTheNextTickBeforeThePoll()
         {
-            ((Task)Host.Call(mUpgrader, "ReportUpgradeStatusAsync", false, "unsent report", "7")).Wait();
+            await (Task)Host.Call(mUpgrader, "ReportUpgradeStatusAsync", false, "unsent report", "7");
             mServer = new UpgradeServer(mPort, mReports);
 
             Tick();
