@@ -27,11 +27,13 @@ namespace System.ServiceProcess
         // Read once and kept, as the real one does, until Refresh.
         public ServiceControllerStatus Status => (mStatus ?? (mStatus = ReadStatus())).Value;
 
-        private string EntryPath => Path.Combine(Environment.GetEnvironmentVariable("SERVICES_DIR"), ServiceName);
+        private static string ServicesDir => Environment.GetEnvironmentVariable("SERVICES_DIR");
+
+        private string EntryPath => Path.Combine(ServicesDir, ServiceName);
 
         public static ServiceController[] GetServices()
         {
-            return Directory.GetFiles(Environment.GetEnvironmentVariable("SERVICES_DIR"))
+            return Directory.GetFiles(ServicesDir)
                 .Where(path => !path.EndsWith(COMMANDS_SUFFIX))
                 .Select(path => new ServiceController(Path.GetFileName(path)))
                 .ToArray();

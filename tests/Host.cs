@@ -38,9 +38,9 @@ namespace Tests
             {
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             }
-            foreach (string file in Directory.GetFiles(InstallDir, "*.txt").Concat(Directory.GetFiles(InstallDir, "*.zip")).Concat(Directory.GetFiles(InstallDir, "BACKUP_*")).Concat(Directory.GetFiles(InstallDir, "pxalohaui.exe")))
+            foreach (string pattern in new[] { "*.txt", "*.zip", "BACKUP_*", "pxalohaui.exe" })
             {
-                File.Delete(file);
+                foreach (string file in Directory.GetFiles(InstallDir, pattern)) File.Delete(file);
             }
             Directory.CreateDirectory(ServicesDir);
             Directory.CreateDirectory(LogsDir);
@@ -80,7 +80,7 @@ namespace Tests
 
         public static object Call(object target, string method, params object[] args)
         {
-            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
         }
 
         public static T Field<T>(object target, string field)
