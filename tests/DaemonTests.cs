@@ -1,6 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -81,13 +83,21 @@ namespace Tests
             Assert.Equal("Running", Host.Service(UPGRADER));
         }
 
-        [Fact]
-        public void UpdateCommandPutsTheBackupsBackWhenTheNewUpgraderCannotStart()
+        [Theory]
+        [InlineData(false)] // IxmeRen is not in the table
+        [InlineData(true)] // IxmeRen stops while it starts, each time for 30 s
+        public async Task UpdateCommandPutsTheBackupsBackWhenTheNewUpgraderCannotStart(bool stopsWhileStarting)
         {
-            PrepareUpdate(); // IxmeRen is not in the table
+            PrepareUpdate();
+            if (stopsWhileStarting)
+            {
+                Host.SetService(UPGRADER, "Stopped");
+                Host.SetService(UPGRADER + ".fails", "");
+            }
 
-            Host.Call(new PxDaemonService.PxDaemonService(), "OnCustomCommand", NOTIFY_UPDATE_UPGRADER);
+            Task update = Task.Run(() => Host.Call(new PxDaemonService.PxDaemonService(), "OnCustomCommand", NOTIFY_UPDATE_UPGRADER));
 
+            Assert.Same(update, await Task.WhenAny(update, Task.Delay(TimeSpan.FromMinutes(2), TestContext.Current.CancellationToken)));
             Assert.All(UPGRADER_FILES, file => Assert.Equal("old", File.ReadAllText(Host.In(file))));
             Assert.All(UPGRADER_FILES, file => Assert.True(File.Exists(Host.In("BACKUP_" + file))));
         }

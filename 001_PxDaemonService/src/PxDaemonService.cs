@@ -145,10 +145,12 @@ namespace PxDaemonService
                             case ServiceControllerStatus.Stopped:
                             case ServiceControllerStatus.StopPending:
                                 DebugPrintToLog(string.Format("{0} status is {1}. Thus just need to start service", PXC_SERVICE_NAME, pxcService.Status), EventLogEntryType.Information);
-                                Process startProc = RunYAJSWCommand(START_YAJSW_SERVICE);
-                                // ReadToEnd blocks until the script closes its output, so the
-                                // script finishes before this method returns.
-                                DebugPrintToLog("START_YAJSW_SERVICE cmd completed with = " + startProc.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                                using (Process startProc = RunYAJSWCommand(START_YAJSW_SERVICE))
+                                {
+                                    // ReadToEnd blocks until the script closes its output, so the
+                                    // script finishes before this method returns.
+                                    DebugPrintToLog("START_YAJSW_SERVICE cmd completed with = " + startProc.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                                }
                                 shouldInstallAndStart = false;
                                 break;
                             default:
@@ -162,10 +164,14 @@ namespace PxDaemonService
                 {
                     // Reading the install output to the end makes the install finish before the
                     // start script runs.
-                    Process installProc = RunYAJSWCommand(INSTALL_YAJSW_SERVICE);
-                    DebugPrintToLog("INSTALL_YAJSW_SERVICE cmd completed with = " + installProc.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
-                    Process startProc = RunYAJSWCommand(START_YAJSW_SERVICE);
-                    DebugPrintToLog("START_YAJSW_SERVICE cmd completed with = " + startProc.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    using (Process installProc = RunYAJSWCommand(INSTALL_YAJSW_SERVICE))
+                    {
+                        DebugPrintToLog("INSTALL_YAJSW_SERVICE cmd completed with = " + installProc.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    }
+                    using (Process startProc = RunYAJSWCommand(START_YAJSW_SERVICE))
+                    {
+                        DebugPrintToLog("START_YAJSW_SERVICE cmd completed with = " + startProc.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    }
                 }
                 
             }
@@ -334,8 +340,9 @@ namespace PxDaemonService
                             default:
                                 DebugPrintToLog("IxmeRen status is " + upgraderService.Status + ", staring service", EventLogEntryType.Information);
                                 upgraderService.Start();
-                                // No timeout; blocks until the service reports Running.
-                                upgraderService.WaitForStatus(ServiceControllerStatus.Running);
+                                // Waits at most 30 seconds, as the service control manager does for
+                                // a start; a service that stops while it starts ends in a timeout.
+                                upgraderService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                                 break;
                         }
 
