@@ -150,15 +150,16 @@ namespace Tests
             AssertNextPollAfter(LONG_INTERVAL_MINS);
         }
 
-        [Fact]
-        public void UpgradeThatFailsIsRestoredFromTheBackupAndReportedWithItsCode()
+        [Theory]
+        [InlineData("Running", "top.txt/a.txt")] // top.txt is a file in the install folder, so the package's folder cannot be made there
+        [InlineData("StopPending", "top.txt")] // the daemon cannot be started again
+        public void UpgradeThatFailsIsRestoredFromTheBackupAndReportedWithItsCode(string daemonStatus, string packageFile)
         {
             Host.SetService(CONTROLLER, "Running");
-            Host.SetService(DAEMON, "Running");
+            Host.SetService(DAEMON, daemonStatus);
             Host.Write(Host.In("lib", "old.txt"), "old");
-            // top.txt is a file in the install folder, so the package's folder cannot be made there.
             Host.Write(Host.In("top.txt"), "top");
-            Serve(Package(true, "lib/a.txt", "top.txt/a.txt"), -1);
+            Serve(Package(true, "lib/a.txt", packageFile), -1);
 
             Tick();
 
@@ -168,8 +169,9 @@ namespace Tests
             Assert.Equal("old", File.ReadAllText(Host.In("lib", "old.txt")));
             Assert.False(File.Exists(Host.In("lib", "a.txt")));
             Assert.Equal("top", File.ReadAllText(Host.In("top.txt")));
+            Assert.DoesNotContain("\"result\":\"success\"", mReports.ToString());
             Assert.Equal("Running", Host.Service(CONTROLLER));
-            Assert.Equal("Running", Host.Service(DAEMON));
+            Assert.Equal(daemonStatus, Host.Service(DAEMON));
         }
 
         [Fact]

@@ -268,7 +268,7 @@ namespace IxmeRen
                 Debug.Debug("Exception! ex:\n" + ex.ToString(), EventLogEntryType.Error);
                 mUpgradeStartTime = DateTime.MinValue;//reset start time
                 DeleteDirectory(upgradeDirPath);
-                ReportUpgradeStatusAsync(false, "DoUpgrade failed due to " + ex.ToString(), ex.HResult.ToString());
+                ReportUpgradeStatusAsync(false, "DoUpgrade failed due to " + ex.ToString(), ex.HResult.ToString()).Wait();
                 try
                 {
                     if (doRestore) RestoreFromBackup();
@@ -277,7 +277,7 @@ namespace IxmeRen
                 }
                 catch (Exception ex2)
                 {
-                    ReportUpgradeStatusAsync(false, "Restore failed due to " + ex2.ToString(), ex.HResult.ToString());
+                    ReportUpgradeStatusAsync(false, "Restore failed due to " + ex2.ToString(), ex2.HResult.ToString()).Wait();
                 }
             }
         }
@@ -415,6 +415,7 @@ namespace IxmeRen
             catch (Exception ex)
             {
                 Debug.Debug("Exception! ex:\n" + ex.ToString() + "\ndebug = " + debugStr, EventLogEntryType.Error);
+                throw;
             }
         }
 
@@ -482,11 +483,15 @@ namespace IxmeRen
                     {
                         if (pxcControllerService.Status.Equals(ServiceControllerStatus.StartPending) || pxcControllerService.Status.Equals(ServiceControllerStatus.Running))
                         {
-                            cmdProcess = RunYAJSWCommand(STOP_YAJSW_SERVICE);
-                            Debug.Debug("STOP_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                            using (cmdProcess = RunYAJSWCommand(STOP_YAJSW_SERVICE))
+                            {
+                                Debug.Debug("STOP_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                            }
                         }
-                        cmdProcess = RunYAJSWCommand(UNINSTALL_YAJSW_SERVICE);
-                        Debug.Debug("UNINSTALL_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                        using (cmdProcess = RunYAJSWCommand(UNINSTALL_YAJSW_SERVICE))
+                        {
+                            Debug.Debug("UNINSTALL_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                        }
                     }
                 }
                 ServiceController daemonControllerService;
@@ -524,18 +529,24 @@ namespace IxmeRen
                     {
                         if (pxcControllerService.Status != ServiceControllerStatus.Running && pxcControllerService.Status != ServiceControllerStatus.StartPending)
                         {
-                            cmdProcess = RunYAJSWCommand(START_YAJSW_SERVICE);
-                            Debug.Debug("START_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                            using (cmdProcess = RunYAJSWCommand(START_YAJSW_SERVICE))
+                            {
+                                Debug.Debug("START_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                            }
                         }
                     }
                 }
                 else
                 {
-                    cmdProcess = RunYAJSWCommand(INSTALL_YAJSW_SERVICE);
-                    Debug.Debug("INSTALL_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    using (cmdProcess = RunYAJSWCommand(INSTALL_YAJSW_SERVICE))
+                    {
+                        Debug.Debug("INSTALL_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    }
 
-                    cmdProcess = RunYAJSWCommand(START_YAJSW_SERVICE);
-                    Debug.Debug("START_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    using (cmdProcess = RunYAJSWCommand(START_YAJSW_SERVICE))
+                    {
+                        Debug.Debug("START_YAJSW_SERVICE cmd completed with = " + cmdProcess.StandardOutput.ReadToEnd(), EventLogEntryType.Information);
+                    }
                 }
                 ServiceController daemonControllerService;
                 if (TryGetService(DAEMON_SERVICE_NAME, out daemonControllerService))
@@ -553,7 +564,8 @@ namespace IxmeRen
             catch (Exception ex)
             {
                 Debug.Debug("Exception! ex:\n" + ex.ToString(), EventLogEntryType.Error);
-                ReportUpgradeStatusAsync(false, "StartExternalServices failed due to " + ex.ToString(), ex.HResult.ToString());
+                ReportUpgradeStatusAsync(false, "StartExternalServices failed due to " + ex.ToString(), ex.HResult.ToString()).Wait();
+                throw;
             }
         }
 

@@ -88,6 +88,7 @@ namespace IxmeRen.Utils
             catch (Exception ex)
             {
                 PxLogger.Debug($"Exception! ex: \n{ex.ToString()}\n---\n debug:\n{debugLog}", EventLogEntryType.Error);
+                throw;
             }
         }
 
