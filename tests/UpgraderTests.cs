@@ -10,8 +10,8 @@ namespace Tests
 {
     /// <summary>
     /// IxmeRen's jobs, run as the service host and its timer run its handlers, against the
-    /// stand-in upgrade server. The cfg sets a 5-minute short interval (floored to 10) and a
-    /// 600-minute long one.
+    /// stand-in upgrade server. The cfg sets a 5-minute short interval (floored to 10), twice in
+    /// two cases, and a 600-minute long one.
     /// </summary>
     public class UpgraderTests : IDisposable
     {
@@ -28,7 +28,7 @@ namespace Tests
         public UpgraderTests()
         {
             Host.Reset();
-            Host.Write(Host.In("config", "pxupgrader", "pxupgrader.cfg"), " short_interval_mins = 5 \nLONG_INTERVAL_MINS=" + LONG_INTERVAL_MINS + "\nTIME_SPAN_MINS=\nHTTP_PORT=" + mPort + "\n");
+            Host.Write(Host.In("config", "pxupgrader", "pxupgrader.cfg"), " short_interval_mins = 5 \nSHORT_INTERVAL_MINS=5\nLONG_INTERVAL_MINS=" + LONG_INTERVAL_MINS + "\nTIME_SPAN_MINS=\nHTTP_PORT=" + mPort + "\n");
             mUpgrader = new IxmeRen.IxmeRen();
             Host.Call(mUpgrader, "OnStart", new object[] { new string[0] });
         }

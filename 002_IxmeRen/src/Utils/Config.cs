@@ -46,7 +46,7 @@ namespace IxmeRen.Utils
 
                         if (!String.IsNullOrWhiteSpace(key) && !String.IsNullOrWhiteSpace(value))
                         {
-                            mConfigDictionary.Add(key, value);
+                            mConfigDictionary[key] = value;
                         }
                     }
                 }
