@@ -47,9 +47,10 @@ namespace System.ServiceProcess
         // As with the real one, only a stopped service can be started.
         public void Start()
         {
-            if (ReadStatus() != ServiceControllerStatus.Stopped)
+            ServiceControllerStatus status = ReadStatus();
+            if (status != ServiceControllerStatus.Stopped)
             {
-                throw new InvalidOperationException("Cannot start service " + ServiceName + ": it is " + ReadStatus());
+                throw new InvalidOperationException("Cannot start service " + ServiceName + ": it is " + status);
             }
             File.WriteAllText(EntryPath, (File.Exists(EntryPath + FAILS_SUFFIX) ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running).ToString());
         }
