@@ -18,11 +18,7 @@ namespace PxDaemonService
 
         private const float APP_VERSION = 1.00f;
 
-        /// <summary>
-        /// 600 000 ms × 18 = 10 800 000 ms, or three hours, well inside the int range for
-        /// Timer.Interval.
-        /// </summary>
-        private const int UPGRADER_POLL_INTERVAL = (600 * 1000) * 18; // 3 hours
+        private const int UPGRADER_POLL_INTERVAL = 3 * 60 * 60 * 1000; // 3 hours
 
         /// <summary>
         /// Longest body, in characters, of one event log entry; longer messages are split by
