@@ -25,13 +25,13 @@ namespace IxmeRen.Utils
         private const string CONFIG_HTTP_PORT = "HTTP_PORT";
         private const string CONFIG_HTTP_TIMEOUT_SECS = "HTTP_TIMEOUT_SECS";
 
-        private readonly string mPXCHostName;
+        private readonly string mPXCBaseUrl;
 
 
         public HttpRestMessenger() {
             string hostName = Config.GetStringValueWithDefault(CONFIG_HOST_NAME, DEFAULT_HOST_NAME);
             int httpPort = Config.GetIntValueWithDefault(CONFIG_HTTP_PORT, DEFAULT_PORT);
-            mPXCHostName = $"http://{hostName}:{httpPort}/";
+            mPXCBaseUrl = $"http://{hostName}:{httpPort}/";
 
             mHttpClient = new HttpClient
             {
@@ -99,7 +99,7 @@ namespace IxmeRen.Utils
             {
                 UpgradeInfoDataModel upgradeInfo = new UpgradeInfoDataModel();
 
-                String resultStr = await mHttpClient.GetStringAsync(mPXCHostName + PXCUpgradeRequiredInfo.URI_ENDPOINT); //consider using GetAsync for more control
+                String resultStr = await mHttpClient.GetStringAsync(mPXCBaseUrl + PXCUpgradeRequiredInfo.URI_ENDPOINT); //consider using GetAsync for more control
 
                 Result resultRes = JsonConvert.DeserializeObject<Result>(resultStr);
                 PXCUpgradeRequiredInfo upgReqInfo;
@@ -180,7 +180,7 @@ namespace IxmeRen.Utils
                 }
 
                 using (var payload = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, CONTENT_TYPE))
-                using (HttpResponseMessage postAsyncResult = await mHttpClient.PostAsync(mPXCHostName + PXCUpgradeStatusReport.URI_ENDPOINT, payload)) 
+                using (HttpResponseMessage postAsyncResult = await mHttpClient.PostAsync(mPXCBaseUrl + PXCUpgradeStatusReport.URI_ENDPOINT, payload)) 
                 {
                     postAsyncResult.EnsureSuccessStatusCode();
 
